@@ -181,7 +181,10 @@ namespace BitmapCropper
             if (files.Length > 1)
             {
                 if (outputFilename.Length == 0)
-                    outputFilename = Path.GetDirectoryName(inputFilename);
+                {
+                    outputPath = Path.GetDirectoryName(inputFilename);
+                    return true;
+                }
 
                 if (outputFilename.Substring(outputFilename.Length - 1) != @"\")
                 {
@@ -240,7 +243,7 @@ namespace BitmapCropper
                     }
                     else
                     {
-                        outputPath = Path.GetPathRoot(OutputFilename);
+                        outputPath = Path.GetDirectoryName(Path.GetFullPath(OutputFilename));
                         if (!Directory.Exists(outputPath))
                         {
                             try
@@ -315,10 +318,10 @@ namespace BitmapCropper
                     }
 
                     if (outputFilename.IndexOf('?') >= 0 ||
-                        outputFilename.IndexOf('?') >= 0)
-                        s = System.IO.Path.Combine(outputPath, outputFilename);
+                        outputFilename.IndexOf('*') >= 0)
+                        s = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(files[i]));
                     else
-                        s = System.IO.Path.Combine(outputPath, files[i]);
+                        s = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(outputFilename));
                 }
                 else
                 {

@@ -179,13 +179,74 @@ namespace BitmapCropper.Tests
         }
 
         [Fact]
-        public void RejectsUnsupportedOutputFormat()
+        public void RejectsUnsupportedFormatsAndABatchToAFile()
         {
-            File.WriteAllText(Path.Combine(dir, "a.txt"), "text");
+            Draw("a.png");
+            Draw("b.png");
+            File.WriteAllText(Path.Combine(dir, "c.txt"), "text");
             string output;
 
-            Assert.Equal(-3, Run("/if a.txt", out output));
-            Assert.Contains("Unsupported output fileformat \"a.txt\"!", output);
+            Assert.Equal(-3, Run("/if c.txt", out output));
+            Assert.Contains("Unsupported output fileformat \"c.txt\"!", output);
+
+            Assert.Equal(-2, Run("/if *.png /of x.png", out output));
+            Assert.Contains("If you use wildcards for the input filename the output filename can only be a path!", output);
+
+            Assert.Equal(-4, Run("/if *.*", out output));
+            Assert.Contains("Unsupported input fileformat", output);
+        }
+
+        [Fact]
+        public void WritesOneFileIntoAFolder()
+        {
+            string a = Draw("a.png");
+
+            Assert.Equal(0, Run(@"/if a.png /of out\\"));
+
+            Assert.Equal(new Size(10, 20), SizeOf(Path.Combine(dir, @"out\", "a.png")));
+            Assert.Equal(new Size(40, 30), SizeOf(a));
+        }
+
+        [Fact]
+        public void WritesOneFileToAnotherFileAndFormat()
+        {
+            string a = Draw("a.png");
+
+            Assert.Equal(0, Run("/if a.png /of d/e.bmp"));
+
+            using (Image result = Image.FromFile(Path.Combine(dir, "d", "e.bmp")))
+            {
+                Assert.Equal(ImageFormat.Bmp, result.RawFormat);
+                Assert.Equal(new Size(10, 20), result.Size);
+            }
+            Assert.Equal(new Size(40, 30), SizeOf(a));
+        }
+
+        [Fact]
+        public void WritesABatchIntoAFolder()
+        {
+            string a = Draw("a.png");
+            Draw("b.png");
+
+            Assert.Equal(0, Run(@"/if *.png /of out\\"));
+
+            Assert.Equal(new Size(10, 20), SizeOf(Path.Combine(dir, @"out\", "a.png")));
+            Assert.Equal(new Size(10, 20), SizeOf(Path.Combine(dir, @"out\", "b.png")));
+            Assert.Equal(new Size(40, 30), SizeOf(a));
+        }
+
+        [Fact]
+        public void CropsABatchInPlace()
+        {
+            string[] names = { "a.png", "b.png", "sub/c.png", "sub/d.png" };
+            foreach (string name in names)
+                Draw(name);
+
+            Assert.Equal(0, Run("/if *.png"));
+            Assert.Equal(0, Run("/if sub/*.png"));
+
+            foreach (string name in names)
+                Assert.Equal(new Size(10, 20), SizeOf(Path.Combine(dir, name)));
         }
     }
 }
