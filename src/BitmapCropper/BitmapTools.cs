@@ -62,6 +62,7 @@ namespace BitmapCropper
 
             // Copies the locked pixels into a managed array so the scans below read plain bytes.
             Marshal.Copy(ptr, bitmap_bytes, 0, total_bytes);
+            source.UnlockBits(data);
 
             if (verboseLevel > 1)
             {
@@ -71,7 +72,7 @@ namespace BitmapCropper
             exitLoop = false;
 
             //Left
-            for (int horiz = 0; horiz < im.Width - 1; horiz++)
+            for (int horiz = 0; horiz < im.Width; horiz++)
             {
                 // Left scan goes column by column from the left edge. The first pixel outside the
                 // tolerance fixes minX and seeds all four bounds from that one pixel.
@@ -121,7 +122,7 @@ namespace BitmapCropper
                 // Bottom scan works upward from the last row and stops above minY, starting at
                 // minX. The first hit sets maxY and moves maxX to that pixel's column.
                 vert_ind = (vert * stride);
-                for (int horiz = minX; horiz < im.Width - 1; horiz++)
+                for (int horiz = minX; horiz < im.Width; horiz++)
                 {
                     x++;
 
@@ -242,8 +243,9 @@ namespace BitmapCropper
 
             if (data.Stride < 0)
             {
-                minY = source.Height - maxY - 1;
+                int bottomUpMinY = source.Height - maxY - 1;
                 maxY = source.Height - minY - 1;
+                minY = bottomUpMinY;
             }
 
             if (verboseLevel > 1)
@@ -256,11 +258,13 @@ namespace BitmapCropper
             // The bounds are inclusive, hence the +1. For example, minX 10 and maxX 19 give a
             // width of 10.
             Rectangle section = new Rectangle(minX, minY, maxX - minX + 1, maxY - minY + 1);
+            Bitmap cropped = source.Clone(section, source.PixelFormat);
+            source.Dispose();
             if (margin == 0)
             {
                 // With no margin the result is just the cropped region, in the source pixel
                 // format.
-                return source.Clone(section, source.PixelFormat);
+                return cropped;
             }
 
             // The margin is added on every side. A 100x50 crop with margin 5 gives a 110x60 image.
@@ -270,8 +274,9 @@ namespace BitmapCropper
             // Fills the whole canvas with the background colour first, so the margin shows it once
             // the crop is drawn at (margin, margin).
             g.Clear(backgroundColor);
-            g.DrawImage(source.Clone(section, source.PixelFormat), margin, margin);
+            g.DrawImage(cropped, margin, margin);
             g.Dispose();
+            cropped.Dispose();
 
             return marImage;
         }

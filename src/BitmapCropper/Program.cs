@@ -84,6 +84,9 @@ namespace BitmapCropper
 
             p.Parse();
 
+            if (verboseLevel > 0)
+                Info();
+
             // Any unknown switch aborts before validation, so none of the range checks run.
             string[] names = p.UnhandledSwitches;
 
@@ -279,9 +282,6 @@ namespace BitmapCropper
                 return -1;
             }
 
-            if (this.verboseLevel > 0)
-                Info();
-
             if (!AnalyzeCommandline())
                 return -2;
 
@@ -301,7 +301,7 @@ namespace BitmapCropper
                 // files are not processed.
                 if (!File.Exists(files[i]))
                 {
-                    Console.WriteLine("File \"{0}\" doesn't exists!", outputFilename);
+                    Console.WriteLine("File \"{0}\" doesn't exists!", files[i]);
                     result = -100;
                     break;
                 }
@@ -353,7 +353,10 @@ namespace BitmapCropper
                     // place, which is the default when /of is absent.
                     img.Dispose();
                     img2.Save(s, imf);
+                    img2.Dispose();
                 }
+                else
+                    img.Dispose();
 
                 DateTime end = DateTime.Now;
                 if (verboseLevel > 1)

@@ -107,6 +107,14 @@ namespace BitmapCropper.Tests
                 Assert.Equal(Box.ToArgb(), result.GetPixel(0, 0).ToArgb());
                 Assert.Equal(Box.ToArgb(), result.GetPixel(9, 19).ToArgb());
             }
+
+            // The box cut at its left column leaves content in the picture's last column alone.
+            using (Bitmap wide = new Bitmap(Draw("b.png")))
+            using (Bitmap edge = wide.Clone(new Rectangle(0, 0, 11, 30), wide.PixelFormat))
+                edge.Save(Path.Combine(dir, "edge.png"), ImageFormat.Png);
+
+            Assert.Equal(0, Run("/if edge.png"));
+            Assert.Equal(new Size(1, 20), SizeOf(Path.Combine(dir, "edge.png")));
         }
 
         [Fact]
