@@ -25,14 +25,14 @@ namespace BitmapCropper
 
             // Width of the console line to blank: 26 characters plus the digit count of the total
             // pixels. For example, 1000x800 is 800000, six digits, so 32.
-            int pixelCount = 26 + (im.Height * im.Width).ToString().Length;
-            double x = 0;
+            int lineLength = 26 + (im.Height * im.Width).ToString().Length;
+            double visitedPixels = 0;
 
             Bitmap source = new Bitmap(im);
             bool exitLoop;
             // Turns a count of visited pixels into a percentage. For 1000x800 the scale is
             // 0.000125, so 8000 pixels show as 1%.
-            double scale = (100.0 / ((double)im.Height * (double)im.Width));
+            double scale = (100.0 / ((double)im.Height * im.Width));
 
             RGBColor backgroundColorMax;
             RGBColor backgroundColorMin;
@@ -53,20 +53,19 @@ namespace BitmapCropper
             PixelFormat format = PixelFormat.Format24bppRgb;
             Rectangle rect = new Rectangle(0, 0, source.Width, source.Height);
             BitmapData data = source.LockBits(rect, ImageLockMode.ReadWrite, format);
-            IntPtr ptr = data.Scan0;
             // Rows can be padded, so every row offset uses the stride rather than width*3.
             int stride = Math.Abs(data.Stride);
             int total_bytes = stride * source.Height;
-            int vert_ind;
+            int lineOffset;
             byte[] bitmap_bytes = new byte[total_bytes];
 
             // Copies the locked pixels into a managed array so the scans below read plain bytes.
-            Marshal.Copy(ptr, bitmap_bytes, 0, total_bytes);
+            Marshal.Copy(data.Scan0, bitmap_bytes, 0, total_bytes);
             source.UnlockBits(data);
 
             if (verboseLevel > 1)
             {
-                ClearLine(pixelCount);
+                ClearLine(lineLength);
             }
 
             exitLoop = false;
@@ -76,11 +75,11 @@ namespace BitmapCropper
             {
                 // Left scan goes column by column from the left edge. The first pixel outside the
                 // tolerance fixes minX and seeds all four bounds from that one pixel.
-                vert_ind = (3 * horiz);
+                lineOffset = (3 * horiz);
                 for (int vert = 0; vert < im.Height; vert++)
                 {
-                    x++;
-                    index = (vert * stride) + vert_ind;
+                    visitedPixels++;
+                    index = (vert * stride) + lineOffset;
 
                     if (bitmap_bytes[index] < backgroundColorMin.blue || bitmap_bytes[index] > backgroundColorMax.blue ||
                         bitmap_bytes[index + 1] < backgroundColorMin.green || bitmap_bytes[index + 1] > backgroundColorMax.green ||
@@ -100,7 +99,7 @@ namespace BitmapCropper
 
                 if (verboseLevel > 1)
                 {
-                    Progress(x, x * scale, "(left)");
+                    Progress(visitedPixels, visitedPixels * scale, "(left)");
                 }
 
                 if (exitLoop)
@@ -111,7 +110,7 @@ namespace BitmapCropper
 
             if (verboseLevel > 1)
             {
-                ClearLine(pixelCount);
+                ClearLine(lineLength);
             }
 
             exitLoop = false;
@@ -121,12 +120,12 @@ namespace BitmapCropper
             {
                 // Bottom scan works upward from the last row and stops above minY, starting at
                 // minX. The first hit sets maxY and moves maxX to that pixel's column.
-                vert_ind = (vert * stride);
+                lineOffset = (vert * stride);
                 for (int horiz = minX; horiz < im.Width; horiz++)
                 {
-                    x++;
+                    visitedPixels++;
 
-                    index = vert_ind + (3 * horiz);
+                    index = lineOffset + (3 * horiz);
 
                     if (bitmap_bytes[index] < backgroundColorMin.blue || bitmap_bytes[index] > backgroundColorMax.blue ||
                         bitmap_bytes[index + 1] < backgroundColorMin.green || bitmap_bytes[index + 1] > backgroundColorMax.green ||
@@ -143,7 +142,7 @@ namespace BitmapCropper
 
                 if (verboseLevel > 1)
                 {
-                    Progress(x, x * scale, "(bottom)");
+                    Progress(visitedPixels, visitedPixels * scale, "(bottom)");
                 }
 
                 if (exitLoop)
@@ -156,25 +155,25 @@ namespace BitmapCropper
 
             if (verboseLevel > 1)
             {
-                ClearLine(pixelCount);
+                ClearLine(lineLength);
             }
 
             //Right
             exitLoop = false;
             // Recomputed so the percentage is measured against the pixels outside the box found so
             // far.
-            scale = (100.0 / (((double)im.Height * (double)im.Width) - (maxX - minX) * (maxY - minY)));
+            scale = (100.0 / (((double)im.Height * im.Width) - (maxX - minX) * (maxY - minY)));
 
             for (int horiz = im.Width - 1; horiz > maxX; horiz--)
             {
                 // Right scan works inward from the right edge only as far as maxX, reading rows
                 // from maxY up to the top. The first hit widens maxX.
-                vert_ind = (3 * horiz);
+                lineOffset = (3 * horiz);
                 for (int vert = maxY; vert >= 0; vert--)
                 {
-                    x++;
+                    visitedPixels++;
 
-                    index = (vert * stride) + vert_ind;
+                    index = (vert * stride) + lineOffset;
 
                     if (bitmap_bytes[index] < backgroundColorMin.blue || bitmap_bytes[index] > backgroundColorMax.blue ||
                         bitmap_bytes[index + 1] < backgroundColorMin.green || bitmap_bytes[index + 1] > backgroundColorMax.green ||
@@ -190,7 +189,7 @@ namespace BitmapCropper
 
                 if (verboseLevel > 1)
                 {
-                    Progress(x, x * scale, "(right)");
+                    Progress(visitedPixels, visitedPixels * scale, "(right)");
                 }
 
                 if (exitLoop)
@@ -201,23 +200,23 @@ namespace BitmapCropper
 
             if (verboseLevel > 1)
             {
-                ClearLine(pixelCount);
+                ClearLine(lineLength);
             }
 
             //Top
             exitLoop = false;
-            scale = (100.0 / (((double)im.Height * (double)im.Width) - (maxX - minX) * (maxY - minY)));
+            scale = (100.0 / (((double)im.Height * im.Width) - (maxX - minX) * (maxY - minY)));
 
             for (int vert = 0; vert < minY; vert++)
             {
                 // Top scan works down from row 0 to just above minY, between maxX and minX. The
                 // first hit moves minY up.
-                vert_ind = (vert * stride);
+                lineOffset = (vert * stride);
                 for (int horiz = maxX; horiz > minX; horiz--)
                 {
-                    x++;
+                    visitedPixels++;
 
-                    index = vert_ind + (3 * horiz);
+                    index = lineOffset + (3 * horiz);
 
                     if (bitmap_bytes[index] < backgroundColorMin.blue || bitmap_bytes[index] > backgroundColorMax.blue ||
                         bitmap_bytes[index + 1] < backgroundColorMin.green || bitmap_bytes[index + 1] > backgroundColorMax.green ||
@@ -232,7 +231,7 @@ namespace BitmapCropper
                 }
                 if (verboseLevel > 1)
                 {
-                    Progress(x, x * scale, "(top)");
+                    Progress(visitedPixels, visitedPixels * scale, "(top)");
                 }
 
                 if (exitLoop)
@@ -250,7 +249,7 @@ namespace BitmapCropper
 
             if (verboseLevel > 1)
             {
-                ClearLine(pixelCount);
+                ClearLine(lineLength);
                 Console.SetCursorPosition(0, Console.CursorTop);
                 Console.WriteLine(" x1: {0}, y1: {1}, x2: {2}, y2: {3}", minX, minY, maxX, maxY);
             }
@@ -284,10 +283,10 @@ namespace BitmapCropper
         /// <summary>
         /// Rewrites the same console line from column 1, so each update replaces the last.
         /// </summary>
-        private void Progress(double v1, double v2, string comment)
+        private void Progress(double pixels, double percent, string comment)
         {
             Console.SetCursorPosition(1, Console.CursorTop);
-            Console.Write("Pixels: {0} [{1:N2}%] {2}", v1, v2, comment);
+            Console.Write("Pixels: {0} [{1:N2}%] {2}", pixels, percent, comment);
         }
 
         /// <summary>
