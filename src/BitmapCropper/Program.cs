@@ -101,8 +101,7 @@ namespace BitmapCropper
                 return false;
             }
 
-            Parser.SwitchInfo[] swInfo = p.Switches;
-            if (swInfo != null)
+            if (p.Switches != null)
                 if (p["help"] != null)
                 {
                     Syntax();
@@ -224,8 +223,7 @@ namespace BitmapCropper
                 }
                 else
                 {
-                    if (this.OutputFilename.Substring(OutputFilename.Length - 1) == @"\"
-                    )
+                    if (this.OutputFilename.Substring(OutputFilename.Length - 1) == @"\")
                     {
                         if (!Directory.Exists(OutputFilename))
                         {
@@ -285,7 +283,7 @@ namespace BitmapCropper
             if (!AnalyzeCommandline())
                 return -2;
 
-            string s;
+            string outputFile;
             // ts stays zero and only serves as the base for the subtractions that flip the sign of
             // each span.
             TimeSpan ts = TimeSpan.Zero;
@@ -319,9 +317,9 @@ namespace BitmapCropper
 
                     if (outputFilename.IndexOf('?') >= 0 ||
                         outputFilename.IndexOf('*') >= 0)
-                        s = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(files[i]));
+                        outputFile = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(files[i]));
                     else
-                        s = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(outputFilename));
+                        outputFile = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(outputFilename));
                 }
                 else
                 {
@@ -331,7 +329,7 @@ namespace BitmapCropper
                         return -4;
                     }
 
-                    s = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(files[i]));
+                    outputFile = System.IO.Path.Combine(outputPath, System.IO.Path.GetFileName(files[i]));
                 }
 
                 System.Drawing.Image img = System.Drawing.Bitmap.FromFile(files[i]);
@@ -352,7 +350,7 @@ namespace BitmapCropper
                     // Disposing it before Save lets the cropped result overwrite the input in
                     // place, which is the default when /of is absent.
                     img.Dispose();
-                    img2.Save(s, imf);
+                    img2.Save(outputFile, imf);
                     img2.Dispose();
                 }
                 else
